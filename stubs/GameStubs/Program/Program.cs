@@ -40,6 +40,7 @@ namespace GameStubs
             "screen            show the screen: the visible UI texts in order",
             "settings          list the plug-in's settings as the configuration manager shows them",
             "logout            log out of the world",
+            "say TEXT          print TEXT (a marker for scripts that drive the game)",
             "quit              quit the game",
             "Any registered console command (ds_sharealliknow, ds_listknown, ds_changemind) runs in the console."
         };
@@ -158,6 +159,9 @@ namespace GameStubs
                     break;
                 case "known" when player != null:
                     GameOutput.Print("Known", string.Join(", ", ObjectDB.instance.m_items.Where(i => player.IsMaterialKnown(i.GetComponent<ItemDrop>().m_itemData.m_shared.m_name)).Select(i => i.name)));
+                    break;
+                case "say":
+                    GameOutput.Print("Say", rest);
                     break;
                 case "screen":
                     Screen();

@@ -105,9 +105,9 @@ namespace GameStubs
             _worldRoot = new GameObject("_GameWorld");
             GameContent.Build().transform.SetParent(_worldRoot.transform);
             var raven = new GameObject("Raven");
+            Engine.MakePrefab(raven);
             raven.AddComponent<Animator>();
             raven.AddComponent<Raven>();
-            Engine.MakePrefab(raven);
             _worldRoot.AddComponent<Tutorial>().m_ravenPrefab = raven;
             _worldRoot.AddComponent<InventoryGui>();
             Game game = _worldRoot.AddComponent<Game>();
