@@ -80,24 +80,16 @@ namespace DiscoverySync.Tests
             throw new TimeoutException("Did not see '" + text + "'. Output so far:\n" + Output);
         }
 
-        /// <summary>Runs the lines, then waits until the program has taken all of them.</summary>
+        /// <summary>Runs the lines and waits until the program has taken all of them; WaitFor then still sees what they printed.</summary>
         public void Do(params string[] lines)
         {
             string mark = "mark-" + Guid.NewGuid().ToString("N");
+            int cursor;
+            lock (_lines) cursor = _lines.Count;
             Send(lines);
             Send("say " + mark);
             WaitFor(mark);
-        }
-
-        /// <summary>The lines seen since the last WaitFor or Do that contain the text.</summary>
-        public List<string> Since(int cursor, string text)
-        {
-            lock (_lines) return _lines.Skip(cursor).Where(l => l.Contains(text)).ToList();
-        }
-
-        public int Cursor
-        {
-            get { lock (_lines) return _lines.Count; }
+            _cursor = cursor;
         }
 
         public void Quit()
@@ -153,6 +145,26 @@ namespace DiscoverySync.Tests
 
             File.WriteAllText(Path.Combine(folder, "Truncated.DiscoverySync.cfg"), text.ToString());
         }
+
+        public const string WorldUid = "4242";
+
+        /// <summary>The server's world and its discovery record, as a save would leave them: "id:name:status" characters, then items.</summary>
+        public void Seed(string[] characters, params string[] items)
+        {
+            Directory.CreateDirectory(Path.Combine(Data("server"), "worlds"));
+            File.WriteAllText(Path.Combine(Data("server"), "worlds", "Test.world"), WorldUid);
+            string folder = Path.Combine(Data("server"), "BepInEx", "config", "DiscoverySync", "worlds");
+            Directory.CreateDirectory(folder);
+            var text = new System.Text.StringBuilder("DiscoverySync world 1\n");
+            foreach (string[] c in characters.Select(c => c.Split(':')))
+                text.Append("character\t").Append(c[2] == "yes" ? 1 : c[2] == "no" ? 2 : 0).Append('\t').Append(c[0]).Append('\t').Append(c[1]).Append('\n');
+            foreach (string item in items) text.Append("item\t").Append(item).Append("\t-1\t-1\t0\n");
+            File.WriteAllText(Path.Combine(folder, WorldUid + ".txt"), text.ToString());
+        }
+
+        public string WorldFile => File.ReadAllText(Path.Combine(Data("server"), "BepInEx", "config", "DiscoverySync", "worlds", WorldUid + ".txt"));
+
+        public string CharacterSave(string name) => File.ReadAllText(Path.Combine(Data(name), "characters", name + ".json"));
 
         public void Admins(params string[] platformIds)
         {
