@@ -164,6 +164,16 @@ namespace DiscoverySync.Tests
 
         public string WorldFile => File.ReadAllText(Path.Combine(Data("server"), "BepInEx", "config", "DiscoverySync", "worlds", WorldUid + ".txt"));
 
+        /// <summary>A character's save before it starts: known material tokens, station tokens, carried prefabs.</summary>
+        public void Character(string name, string[] materials, string[] stations, string[] inventory)
+        {
+            Directory.CreateDirectory(Path.Combine(Data(name), "characters"));
+            string List(IEnumerable<string> values) => "[" + string.Join(",", values.Select(v => "\"" + v + "\"")) + "]";
+            File.WriteAllText(Path.Combine(Data(name), "characters", name + ".json"),
+                "{\"Materials\":" + List(materials) + ",\"Stations\":{" + string.Join(",", stations.Select(s => "\"" + s + "\":1")) +
+                "},\"Inventory\":" + List(inventory) + "}");
+        }
+
         public string CharacterSave(string name) => File.ReadAllText(Path.Combine(Data(name), "characters", name + ".json"));
 
         public void Admins(params string[] platformIds)
