@@ -148,7 +148,10 @@ namespace DiscoverySync.Tests
 
         public const string WorldUid = "4242";
 
-        /// <summary>The server's world and its discovery record, as a save would leave them: "id:name:status" characters, then items.</summary>
+        /// <summary>
+        /// The server's world and its discovery record, as a save would leave them: "id:name:yes|no|none"
+        /// characters, then "Item[:discoverer index[:cmd]]" items.
+        /// </summary>
         public void Seed(string[] characters, params string[] items)
         {
             Directory.CreateDirectory(Path.Combine(Data("server"), "worlds"));
@@ -158,7 +161,9 @@ namespace DiscoverySync.Tests
             var text = new System.Text.StringBuilder("DiscoverySync world 1\n");
             foreach (string[] c in characters.Select(c => c.Split(':')))
                 text.Append("character\t").Append(c[2] == "yes" ? 1 : c[2] == "no" ? 2 : 0).Append('\t').Append(c[0]).Append('\t').Append(c[1]).Append('\n');
-            foreach (string item in items) text.Append("item\t").Append(item).Append("\t-1\t-1\t0\n");
+            foreach (string[] item in items.Select(i => i.Split(':')))
+                text.Append("item\t").Append(item[0]).Append('\t').Append(item.Length > 1 ? item[1] : "-1").Append("\t-1\t")
+                    .Append(item.Length > 2 ? '1' : '0').Append('\n');
             File.WriteAllText(Path.Combine(folder, WorldUid + ".txt"), text.ToString());
         }
 

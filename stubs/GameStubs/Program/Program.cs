@@ -6,6 +6,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using BepInEx;
 using BepInEx.Configuration;
@@ -185,12 +186,25 @@ namespace GameStubs
         private static IEnumerable<T> Visible<T>() =>
             GUIManager.CustomGUIFront == null ? Enumerable.Empty<T>() : GUIManager.CustomGUIFront.GetComponentsInChildren<T>();
 
+        /// <summary>The visible texts in reading order: top to bottom, and those on one line left to right, joined by " | ".</summary>
         private static void Screen()
         {
             GameOutput.Print("Screen", "----");
-            foreach (Text text in Visible<Text>().Where(t => t.text.Length > 0))
-                GameOutput.Print("Screen", text.GetComponentInParent<Button>() != null ? "[" + text.text + "]" : text.text);
+            var texts = Visible<Text>().Where(t => t.text.Length > 0)
+                .Select(t => (Position: Centre(t), Shown: Shown(t)))
+                .OrderByDescending(t => Math.Round(t.Position.y / 4f)).ThenBy(t => t.Position.x);
+            foreach (var line in texts.GroupBy(t => Math.Round(t.Position.y / 4f)))
+                GameOutput.Print("Screen", string.Join(" | ", line.Select(t => t.Shown)));
             GameOutput.Print("Screen", "----");
+        }
+
+        private static string Shown(Text text)
+        {
+            string shown = text.supportRichText ? Regex.Replace(text.text, "<[^>]+>", string.Empty) : text.text;
+            // A faded grey text is what a person reads as greyed out.
+            Color c = text.color;
+            if (c.a < 0.7f && Math.Abs(c.r - c.g) < 0.01f && Math.Abs(c.g - c.b) < 0.01f) shown = "(grey) " + shown;
+            return text.GetComponentInParent<Button>() != null ? "[" + shown + "]" : shown;
         }
 
         private static void Click(string label)
@@ -209,10 +223,12 @@ namespace GameStubs
 
         private static Vector2 Centre(Component component) => ((RectTransform)component.transform).ScreenOrigin();
 
+        /// <summary>Points at the element showing the text: the topmost pointer handler under its centre gets the events.</summary>
         private static void Hover(string shown)
         {
             Text text = Visible<Text>().FirstOrDefault(t => t.text.Contains(shown));
-            var handler = text?.GetComponentInParent<IPointerEnterHandler>() as Component;
+            Vector2 point = text != null ? Centre(text) : Vector2.zero;
+            Component handler = text == null ? null : Visible<Component>().LastOrDefault(c => c is IPointerEnterHandler && Contains(c, point));
             if (_hovered != null && _hovered != handler) (_hovered as IPointerExitHandler)?.OnPointerExit(new PointerEventData());
             _hovered = handler;
             if (handler == null)
@@ -221,8 +237,15 @@ namespace GameStubs
                 return;
             }
 
-            Input.mousePosition = Centre(text);
-            ((IPointerEnterHandler)handler).OnPointerEnter(new PointerEventData { position = Input.mousePosition });
+            Input.mousePosition = point;
+            ((IPointerEnterHandler)handler).OnPointerEnter(new PointerEventData { position = point });
+        }
+
+        private static bool Contains(Component component, Vector2 point)
+        {
+            var corners = new Vector3[4];
+            ((RectTransform)component.transform).GetWorldCorners(corners);
+            return point.x >= corners[0].x && point.x <= corners[2].x && point.y >= corners[0].y && point.y <= corners[2].y;
         }
 
         private static void Drag(float dx, float dy)
