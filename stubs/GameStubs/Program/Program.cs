@@ -221,13 +221,26 @@ namespace GameStubs
             else field.text = text;
         }
 
-        private static Vector2 Centre(Component component) => ((RectTransform)component.transform).ScreenOrigin();
+        private static Vector2 Centre(Component component)
+        {
+            var corners = new Vector3[4];
+            ((RectTransform)component.transform).GetWorldCorners(corners);
+            return new Vector2((corners[0].x + corners[2].x) / 2f, (corners[0].y + corners[2].y) / 2f);
+        }
 
         /// <summary>Points at the element showing the text: the topmost pointer handler under its centre gets the events.</summary>
         private static void Hover(string shown)
         {
             Text text = Visible<Text>().FirstOrDefault(t => t.text.Contains(shown));
             Vector2 point = text != null ? Centre(text) : Vector2.zero;
+            if (text != null && text.alignment.ToString().EndsWith("Left"))
+            {
+                // Left-aligned text: the pointer goes onto the matched characters themselves.
+                var corners = new Vector3[4];
+                text.rectTransform.GetWorldCorners(corners);
+                point.x = corners[0].x + (text.text.IndexOf(shown, StringComparison.Ordinal) + shown.Length / 2f) * text.fontSize * 0.5f;
+            }
+
             Component handler = text == null ? null : Visible<Component>().LastOrDefault(c => c is IPointerEnterHandler && Contains(c, point));
             if (_hovered != null && _hovered != handler) (_hovered as IPointerExitHandler)?.OnPointerExit(new PointerEventData());
             _hovered = handler;

@@ -281,25 +281,22 @@ namespace UnityEngine
         {
             Vector2 origin = ScreenOrigin();
             Rect r = rect;
-            float s = localScale.x;
+            float s = lossyScale.x;
             corners[0] = new Vector3(origin.x + r.xMin * s, origin.y + r.yMin * s, 0f);
             corners[1] = new Vector3(origin.x + r.xMin * s, origin.y + r.yMax * s, 0f);
             corners[2] = new Vector3(origin.x + r.xMax * s, origin.y + r.yMax * s, 0f);
             corners[3] = new Vector3(origin.x + r.xMax * s, origin.y + r.yMin * s, 0f);
         }
 
-        /// <summary>Screen position of this rectangle's pivot.</summary>
+        /// <summary>Screen position of this rectangle's pivot: the anchors' point for the pivot, moved by anchoredPosition.</summary>
         internal Vector2 ScreenOrigin()
         {
             if (!(m_parent is RectTransform p)) return new Vector2(Screen.width / 2f, Screen.height / 2f) + anchoredPosition;
             Rect pr = p.rect;
-            Vector2 anchorRef = new Vector2(
-                Mathf.Lerp(pr.xMin, pr.xMax, (anchorMin.x + anchorMax.x) / 2f),
-                Mathf.Lerp(pr.yMin, pr.yMax, (anchorMin.y + anchorMax.y) / 2f));
-            Vector2 size = rect.size;
-            Vector2 anchorSpan = Vector2.Scale(pr.size, anchorMax - anchorMin);
-            Vector2 pivotShift = Vector2.Scale(size - anchorSpan - sizeDelta, pivot - new Vector2(0.5f, 0.5f));
-            return p.ScreenOrigin() + (anchorRef + anchoredPosition + pivotShift) * p.localScale.x;
+            Vector2 anchorPoint = new Vector2(
+                Mathf.Lerp(pr.xMin, pr.xMax, anchorMin.x + (anchorMax.x - anchorMin.x) * pivot.x),
+                Mathf.Lerp(pr.yMin, pr.yMax, anchorMin.y + (anchorMax.y - anchorMin.y) * pivot.y));
+            return p.ScreenOrigin() + (anchorPoint + anchoredPosition) * p.lossyScale.x;
         }
     }
 
@@ -307,7 +304,7 @@ namespace UnityEngine
     {
         public static bool ScreenPointToLocalPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector2 localPoint)
         {
-            localPoint = (screenPoint - rect.ScreenOrigin()) / (rect.localScale.x == 0f ? 1f : rect.localScale.x);
+            localPoint = (screenPoint - rect.ScreenOrigin()) / (rect.lossyScale.x == 0f ? 1f : rect.lossyScale.x);
             return true;
         }
     }
