@@ -12,9 +12,8 @@ namespace DiscoverySync.Tests
             game.WaitFor("[Npc] Munin: Greetings, explorer.");
             game.WaitFor("[Screen] Share discoveries?");
             game.WaitFor("[Screen] Other explorers of this world share");
+            game.WaitFor("[Screen] [Yes, share] | [No, I explore alone]");
             game.WaitFor("[Screen] You can change your mind later");
-            game.WaitFor("[Screen] [Yes, share]");
-            game.WaitFor("[Screen] [No, I explore alone]");
             game.Send("click " + button);
         }
 
@@ -78,7 +77,7 @@ namespace DiscoverySync.Tests
             Answer(stranger, "Yes, share");
             stranger.WaitFor("The server could not save the discovery consent choice. The prompt remains open so you can retry.");
             stranger.Do("screen");
-            stranger.WaitFor("[Screen] [Yes, share]");
+            stranger.WaitFor("[Screen] [Yes, share] | [No, I explore alone]");
         }
 
         [Fact]
