@@ -32,7 +32,7 @@ namespace DiscoverySync.Tests
             _process.BeginErrorReadLine();
         }
 
-        private static string HostDll
+        public static string HostDll
         {
             get
             {

@@ -21,7 +21,7 @@ namespace GameStubs
         public string Character = "Hero";
         public string PlatformId = "76561190000000001";
         public string DataFolder = Path.Combine(Directory.GetCurrentDirectory(), "gamedata");
-        public string PluginPath = Path.Combine(AppContext.BaseDirectory, "DiscoverySync.dll");
+        public string PluginPath = Path.Combine(AppContext.BaseDirectory, "BepInEx", "plugins", "DiscoverySync", "DiscoverySync.dll");
     }
 
     /// <summary>The world's save: its UID, kept in the data folder's worlds/NAME.world.</summary>
