@@ -100,5 +100,21 @@ namespace DiscoverySync.Tests
             alice.Do("wait 1", "ds_listknown");
             alice.WaitFor("[Chat] The List Known window is turned off on this server.");
         }
+
+        [Fact]
+        public void AListTooLongForOnePartArrivesInPartsAndShowsWhole()
+        {
+            using var world = new TestWorld();
+            string[] items = new[] { "Wood" }.Concat(Enumerable.Range(0, 5000).Select(i => "GoneModItem" + i.ToString("D4"))).ToArray();
+            world.Seed(new[] { "111:Alice:no" }, items);
+            world.Admins("111");
+            world.Server();
+            GameProcess alice = world.Client("Alice", "111");
+            alice.Do("wait 1", "ds_listknown", "wait 1", "click Items");
+            string[] screen = Screen(alice);
+            Assert.Equal("1 recipes, 2 build pieces and 1 items shared by 0 characters (5001 discoveries).", screen[1]);
+            Assert.Contains("[[-] Materials (1)]", screen);
+            Assert.Contains("[[-] Not installed (5000)]", screen);
+        }
     }
 }

@@ -13,7 +13,7 @@ namespace DiscoverySync.Tests
             world.Admins("111");
             world.Character("Alice", new[] { "$item_wood", "$item_stone", "$item_flint" }, new string[0], new string[0]);
             world.Character("Cid", new[] { "$item_resin" }, new string[0], new string[0]);
-            world.Server();
+            GameProcess server = world.Server();
             GameProcess alice = world.Client("Alice", "111");
             GameProcess bob = world.Client("Bob", "222");
             GameProcess cid = world.Client("Cid", "333");
@@ -29,6 +29,12 @@ namespace DiscoverySync.Tests
             cid.WaitFor("[Chat] Only admins can share known items on this server.");
             bob.Do("ds_sharealliknow");
             bob.WaitFor("[Chat] Only admins can share known items on this server.");
+
+            // The items the command added are marked as shared by command.
+            server.Do("save");
+            server.WaitFor("Saved 3 shared discovery(s)");
+            Assert.Contains("item\tStone\t0\t-1\t1", world.WorldFile);
+            Assert.Contains("item\tWood\t-1\t-1\t0", world.WorldFile);
         }
 
         [Fact]
