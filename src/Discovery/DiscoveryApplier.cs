@@ -43,7 +43,11 @@ namespace DiscoverySync.Discovery
 
             int threshold = ModConfig.CatchUpSummaryThreshold.Value;
             bool summarize = threshold > 0 && items.Count > threshold;
-            UnlockAnnouncer.Quiet = summarize;
+            if (summarize)
+            {
+                UnlockAnnouncer.Quiet = true;
+            }
+
             try
             {
                 foreach (ItemDrop.ItemData item in items)

@@ -22,6 +22,7 @@ namespace DiscoverySync.Discovery
         /// unknown) and the name of their providing mod (null for the game's own items).
         /// </summary>
         private readonly List<string> _order = new List<string>();
+        private readonly HashSet<string> _items = new HashSet<string>(StringComparer.Ordinal);
         private readonly Dictionary<string, string> _discovererKeys = new Dictionary<string, string>(StringComparer.Ordinal);
         private readonly Dictionary<string, string> _mods = new Dictionary<string, string>(StringComparer.Ordinal);
         private readonly Dictionary<string, CharacterConsentRecord> _characters = new Dictionary<string, CharacterConsentRecord>(StringComparer.Ordinal);
@@ -67,6 +68,7 @@ namespace DiscoverySync.Discovery
             foreach (KeyValuePair<string, int> item in data.Discoveries)
             {
                 _order.Add(item.Key);
+                _items.Add(item.Key);
                 if (item.Value >= 0)
                 {
                     _discovererKeys[item.Key] = data.Characters[item.Value].Key;
@@ -85,7 +87,7 @@ namespace DiscoverySync.Discovery
 
         public bool Contains(string itemId)
         {
-            return itemId != null && _discovererKeys.ContainsKey(itemId) || _order.Contains(itemId);
+            return itemId != null && _items.Contains(itemId);
         }
 
         /// <summary>
@@ -99,6 +101,7 @@ namespace DiscoverySync.Discovery
             }
 
             _order.Add(itemId);
+            _items.Add(itemId);
             if (discoverer.HasValue)
             {
                 _discovererKeys[itemId] = Character(discoverer.Value).Key;
@@ -255,6 +258,7 @@ namespace DiscoverySync.Discovery
         public void Clear()
         {
             _order.Clear();
+            _items.Clear();
             _discovererKeys.Clear();
             _mods.Clear();
             _characters.Clear();

@@ -74,7 +74,16 @@ public sealed class ZNet : MonoBehaviour
         }
         else
         {
-            m_serverConnection = Transport.Connect(Session.Options.Port);
+            try
+            {
+                m_serverConnection = Transport.Connect(Session.Options.Port);
+            }
+            catch (SocketException exception)
+            {
+                GameOutput.Print("Net", "Could not connect to a server on port " + Session.Options.Port + ": " + exception.Message);
+                return;
+            }
+
             var hello = new ZPackage();
             hello.Write("hello");
             hello.Write(Session.Options.Character);

@@ -162,12 +162,9 @@ namespace GameStubs
             Send(owner, method);
         }
 
-        private static readonly Dictionary<Coroutine, float> WaitUntil = new Dictionary<Coroutine, float>();
-
         private static void Step(Coroutine coroutine)
         {
-            if (WaitUntil.TryGetValue(coroutine, out float until) && Time.unscaledTime < until) return;
-            WaitUntil.Remove(coroutine);
+            if (Time.unscaledTime < coroutine.m_resumeAt) return;
             bool more;
             try
             {
@@ -186,7 +183,7 @@ namespace GameStubs
             }
             else if (coroutine.m_routine.Current is WaitForSeconds wait)
             {
-                WaitUntil[coroutine] = Time.unscaledTime + wait.m_seconds;
+                coroutine.m_resumeAt = Time.unscaledTime + wait.m_seconds;
             }
         }
 

@@ -163,6 +163,7 @@ namespace UnityEngine
         internal MonoBehaviour m_owner;
         internal IEnumerator m_routine;
         internal bool m_done;
+        internal float m_resumeAt;
     }
 
     public class YieldInstruction { }
