@@ -28,7 +28,6 @@ public sealed class Player : Humanoid
     private readonly Dictionary<string, int> m_knownStations = new Dictionary<string, int>();
     private CraftingStation m_currentStation;
     private PieceTable m_buildPieces;
-    private bool m_intro;
 
     private void OnDestroy()
     {
@@ -38,7 +37,8 @@ public sealed class Player : Humanoid
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnSpawned() => GameOutput.Print("Game", "Player " + Game.instance.GetPlayerProfile().GetName() + " spawned.");
 
-    public bool InIntro() => m_intro;
+    /// <summary>The stand-in has no intro flight: a character spawns on the ground.</summary>
+    public bool InIntro() => false;
     public string GetPlayerName() => Game.instance.GetPlayerProfile().GetName();
     public bool IsMaterialKnown(string name) => m_knownMaterial.Contains(name);
     public bool IsRecipeKnown(string name) => m_knownRecipes.Contains(name);
