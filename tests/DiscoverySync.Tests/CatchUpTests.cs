@@ -46,7 +46,7 @@ namespace DiscoverySync.Tests
         }
 
         [Fact]
-        public void AtThresholdZeroEveryToastShows()
+        public void AtThresholdZeroEveryToastShowsAndANewStationGroupsItsRecipes()
         {
             using var world = new TestWorld();
             GameProcess alice = Join(world, true, 0, EightItems);
@@ -56,6 +56,9 @@ namespace DiscoverySync.Tests
             Assert.Contains("[Unlock] New recipe: Club", alice.Output);
             Assert.Contains("[Unlock] New piece: Wood wall", alice.Output);
             Assert.DoesNotContain("Shared discoveries", alice.Output);
+            alice.Do("near piece_workbench");
+            alice.WaitFor("[Unlock] Workbench: 3 new recipes");
+            Assert.DoesNotContain("New recipe: Torch", alice.Output);
         }
 
         [Fact]
