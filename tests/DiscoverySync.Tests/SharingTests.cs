@@ -65,6 +65,31 @@ namespace DiscoverySync.Tests
         }
 
         [Fact]
+        public void AServerThatQuitsWithoutASaveKeepsItsWorldItsDiscoveriesAndItsConsents()
+        {
+            using var world = new TestWorld();
+            GameProcess server = world.Server();
+            GameProcess alice = world.Client("Alice", "111");
+            alice.WaitFor("[Raven] Munin lands near you.");
+            alice.Do("talk", "click Yes, share");
+            alice.WaitFor("[Npc] Munin: Then what one of you finds, all of you shall know. Farewell!");
+            alice.Do("learn Resin", "learn Flint", "wait 1");
+            alice.Quit();
+            server.Quit();
+
+            server = world.Server();
+            GameProcess bob = world.Client("Bob", "222");
+            bob.WaitFor("[Raven] Munin lands near you.");
+            bob.Do("talk", "click Yes, share");
+            bob.WaitFor("[Unlock] New item: Resin");
+            bob.WaitFor("[Unlock] New item: Flint");
+            alice = world.Client("Alice", "111");
+            bob.Do("learn Stone");
+            alice.WaitFor("[Unlock] New item: Stone");
+            Assert.DoesNotContain("[Raven]", alice.Output);
+        }
+
+        [Fact]
         public void AMissingPrefabIsConfirmedAndDroppedAndAPeerThatLeftGetsNothing()
         {
             using var world = new TestWorld();

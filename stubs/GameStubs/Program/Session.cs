@@ -135,10 +135,11 @@ namespace GameStubs
             GameOutput.Print("Game", "Left the world.");
         }
 
-        /// <summary>Quitting: the game's quit, the world ends, then every object is destroyed.</summary>
+        /// <summary>Quitting: the game's quit, a server saves its world, the world ends, then every object is destroyed.</summary>
         public static void Quit()
         {
             Game.instance?.Quit();
+            if (ZNet.instance != null && ZNet.instance.IsServer()) ZNet.instance.Save(false);
             EndWorld();
             Engine.DestroyAll();
         }
