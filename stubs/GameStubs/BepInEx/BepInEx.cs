@@ -140,6 +140,8 @@ namespace BepInEx.Configuration
 
     public abstract class ConfigEntryBase
     {
+        private static readonly ManualLogSource ConfigLog = new ManualLogSource("BepInEx");
+
         protected ConfigEntryBase(ConfigFile configFile, ConfigDefinition definition, Type settingType, object defaultValue, ConfigDescription description)
         {
             ConfigFile = configFile;
@@ -158,9 +160,17 @@ namespace BepInEx.Configuration
 
         public string GetSerializedValue() => Serialize(BoxedValue);
 
+        /// <summary>A value that can't be read is ignored with a warning; the entry keeps its value.</summary>
         public void SetSerializedValue(string value)
         {
-            object parsed = Deserialize(value, SettingType);
+            object parsed;
+            try { parsed = Deserialize(value, SettingType); }
+            catch (Exception exception)
+            {
+                ConfigLog.LogWarning($"The value \"{value}\" of setting \"{Definition}\" can't be read and is ignored: {exception.Message}");
+                return;
+            }
+
             BoxedValue = parsed;
         }
 
@@ -242,8 +252,7 @@ namespace BepInEx.Configuration
             if (_orphans.TryGetValue(definition, out string stored))
             {
                 _orphans.Remove(definition);
-                try { entry.SetSerializedValue(stored); }
-                catch (Exception) { }
+                entry.SetSerializedValue(stored);
             }
 
             if (SaveOnConfigSet) Save();
@@ -279,15 +288,8 @@ namespace BepInEx.Configuration
                 if (split < 0) continue;
                 var definition = new ConfigDefinition(section, line.Substring(0, split).Trim());
                 string value = line.Substring(split + 1).Trim();
-                if (_entries.TryGetValue(definition, out ConfigEntryBase entry))
-                {
-                    object parsed = ConfigEntryBase.Deserialize(value, entry.SettingType);
-                    if (!Equals(parsed, entry.BoxedValue)) entry.BoxedValue = parsed;
-                }
-                else
-                {
-                    _orphans[definition] = value;
-                }
+                if (_entries.TryGetValue(definition, out ConfigEntryBase entry)) entry.SetSerializedValue(value);
+                else _orphans[definition] = value;
             }
         }
 
