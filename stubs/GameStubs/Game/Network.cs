@@ -152,13 +152,13 @@ public sealed class ZNet : MonoBehaviour
                 connection.HostName = package.ReadString();
                 connection.PeerId = peer.m_uid;
                 m_peers.Add(peer);
+                AdminSettings.SendTo(connection);
                 var welcome = new ZPackage();
                 welcome.Write("welcome");
                 welcome.Write(m_worldUID);
                 welcome.Write(ZRoutedRpc.instance.m_id);
                 welcome.Write(peer.m_uid);
                 connection.Send(welcome);
-                AdminSettings.SendTo(connection);
                 GameOutput.Print("Net", $"Peer connected: {peer.m_playerName} ({connection.HostName}), uid {peer.m_uid}.");
                 break;
             case "welcome":
