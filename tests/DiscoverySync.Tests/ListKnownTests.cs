@@ -30,7 +30,7 @@ namespace DiscoverySync.Tests
 
             string[] recipes = Screen(alice);
             Assert.Equal("Known in this world", recipes[0]);
-            Assert.Equal("4 recipes, 4 build pieces and 6 items shared by 2 characters (6 discoveries).", recipes[1]);
+            Assert.Equal("4 recipe(s), 4 build piece(s) and 6 item(s) shared by 2 character(s) (6 discovery(s)).", recipes[1]);
             Assert.StartsWith("[Recipes] | [Build pieces] | [Items] | Filter...", recipes[3]);
             Assert.Contains("[[-]] | [Workbench (2)]", recipes);
             Assert.Contains("[[-] Workbench level 2 (1)]", recipes);
@@ -112,7 +112,7 @@ namespace DiscoverySync.Tests
             GameProcess alice = world.Client("Alice", "111");
             alice.Do("wait 1", "ds_listknown", "wait 1", "click Items");
             string[] screen = Screen(alice);
-            Assert.Equal("1 recipes, 2 build pieces and 1 items shared by 0 characters (5001 discoveries).", screen[1]);
+            Assert.Equal("1 recipe(s), 2 build piece(s) and 1 item(s) shared by 0 character(s) (5001 discovery(s)).", screen[1]);
             Assert.Contains("[[-] Materials (1)]", screen);
             Assert.Contains("[[-] Not installed (5000)]", screen);
         }

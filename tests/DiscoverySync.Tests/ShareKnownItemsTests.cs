@@ -19,8 +19,8 @@ namespace DiscoverySync.Tests
             GameProcess cid = world.Client("Cid", "333");
 
             alice.Do("wait 1", "ds_sharealliknow");
-            alice.WaitFor("[Chat] Sending 3 known items to the server...");
-            alice.WaitFor("[Chat] Added 2 items to this world's shared discoveries; 1 were already shared or unknown to the server.");
+            alice.WaitFor("[Chat] Sending 3 known item(s) to the server...");
+            alice.WaitFor("[Chat] Added 2 item(s) to this world's shared discoveries; skipped 1 item(s) already shared or unknown to the server.");
             bob.WaitFor("[Unlock] New item: Flint");
             alice.Do("ds_sharealliknow");
             alice.WaitFor("[Chat] This world already shares every item you know.");
@@ -62,9 +62,9 @@ namespace DiscoverySync.Tests
             GameProcess host = world.Start($"--host --world Test --port {world.Port} --data \"{world.Data("server")}\" --name server --id 900");
             host.WaitFor("Player server spawned");
             host.Do("wait 1", "ds_sharealliknow");
-            host.WaitFor("[Chat] Added 1 items to this world's shared discoveries.");
+            host.WaitFor("[Chat] Added 1 item(s) to this world's shared discoveries.");
             host.Do("ds_sharealliknow");
-            host.WaitFor("[Chat] All 3 items you know are already shared in this world.");
+            host.WaitFor("[Chat] All 3 item(s) you know are already shared in this world.");
         }
     }
 }
