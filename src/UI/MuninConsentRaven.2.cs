@@ -496,7 +496,6 @@ internal sealed class MuninConsentRaven : MonoBehaviour
         if (_raven == null)
         {
             _raven = raven;
-            _traceRaven = raven;
             _hasTraceState = false;
             _hasCanHideTrace = false;
             _originalMuninState = raven.m_isMunin;
@@ -506,6 +505,8 @@ internal sealed class MuninConsentRaven : MonoBehaviour
                 $"Assigned Raven for Munin consent: originalName='{_originalRavenName}', originalMunin={_originalMuninState}, position={raven.transform.position}.");
         }
 
+        // Traced again on every call: a pending welcome may have flown off and come back.
+        _traceRaven = raven;
         raven.m_isMunin = true;
         raven.m_name = "$npc_munin";
     }

@@ -631,7 +631,8 @@ namespace DiscoverySync.UI
 
         /// <summary>
         /// Reserves the raven for this visit if none is reserved, resetting the trace caches, and
-        /// always applies the Munin flag and name.
+        /// always traces it again (a pending welcome may have flown off and come back) and applies
+        /// the Munin flag and name.
         /// </summary>
         private void PrepareRaven(Raven raven)
         {
@@ -640,7 +641,6 @@ namespace DiscoverySync.UI
             if (_raven == null)
             {
                 _raven = raven;
-                _traceRaven = raven;
                 _hasTraceState = false;
                 _hasCanHideTrace = false;
                 _originalMuninState = raven.m_isMunin;
@@ -652,6 +652,7 @@ namespace DiscoverySync.UI
                     ", position=" + raven.transform.position + ".");
             }
 
+            _traceRaven = raven;
             raven.m_isMunin = true;
             raven.m_name = "$npc_munin";
         }

@@ -49,6 +49,22 @@ namespace DiscoverySync.Tests
         }
 
         [Fact]
+        public void AWelcomeThatFlewOffUnansweredAndCameBackStillEndsWithMuninsDeparture()
+        {
+            using var world = new TestWorld();
+            world.Settings("Alice", "4 - Client|Debug Logging = true");
+            world.Server();
+            GameProcess alice = world.Client("Alice", "111");
+            alice.WaitFor("[Raven] Munin lands near you.");
+            alice.Do("walk");
+            alice.WaitFor("[Raven] Munin flies away.");
+            Answer(alice, "Yes, share");
+            alice.WaitFor("Munin completed his departure");
+            alice.Do("walk");
+            alice.WaitFor("Player left Munin's departure area; restoring the Raven's normal text selection.");
+        }
+
+        [Fact]
         public void ChangeMindBringsMuninBackAndTheNewAnswerReplacesTheOldOnTheHost()
         {
             using var world = new TestWorld();
