@@ -32,9 +32,11 @@ namespace DiscoverySync.Patches
 
         internal static void MarkPlayerReady(Player player)
         {
-            // The snapshot is requested only when MarkLocalPlayerReady returns true.
+            // Unconfirmed discoveries are restored and the snapshot is requested only when
+            // MarkLocalPlayerReady returns true.
             if (Plugin.Session.MarkLocalPlayerReady(player))
             {
+                Plugin.Network.RestoreUnconfirmedDiscoveries();
                 Plugin.Network.RequestSnapshot();
             }
         }

@@ -18,7 +18,7 @@ namespace DiscoverySync.Patches
         private static void Prefix()
         {
             // As a prefix this resets session state before ZNet's own teardown runs.
-            Plugin.ResetSessionState(destroyManager: true);
+            Plugin.ResetSessionState(save: true);
         }
     }
 }

@@ -78,6 +78,8 @@ namespace DiscoverySync.UI
             _instance._collapsedGroups.Clear();
             _instance.EnableCursor();
             _instance.EnsureWindow();
+            // A reused window's field still holds the last search; it is emptied like _search.
+            if (_instance._searchInput != null) _instance._searchInput.SetTextWithoutNotify(string.Empty);
             _instance.RefreshWindow();
             _instance.SetWindowActive(true);
         }
