@@ -492,7 +492,7 @@ namespace DiscoverySync.Network
                 var packages = new List<ZPackage>();
                 // Batches of 512 with no part header. Each package is confirmed on its own on
                 // arrival, so the order in which they arrive does not matter.
-                foreach (IReadOnlyList<string> batch in Core.Network.DiscoveryBatch.Split(
+                foreach (IReadOnlyList<string> batch in DiscoveryBatch.Split(
                              new List<string>(entry.Value), 512))
                 {
                     packages.Add(WriteSnapshot(batch));
@@ -1071,9 +1071,9 @@ namespace DiscoverySync.Network
             }
 
             var packages = new List<ZPackage>(chunks.Count);
-            for (int iIndex = 0; iIndex < chunks.Count; iIndex++)
+            for (int i = 0; i < chunks.Count; i++)
             {
-                IReadOnlyList<string> chunk = chunks[iIndex];
+                IReadOnlyList<string> chunk = chunks[i];
                 // Layout of each part: status, id count, ids, discoverer table, mod-name table,
                 // part header, discoverer count, then one bool per id. RPC_SharedList reads the
                 // fields in exactly this order.
@@ -1089,7 +1089,7 @@ namespace DiscoverySync.Network
                 // own.
                 WriteNameTable(package, chunk, discoverers);
                 WriteNameTable(package, chunk, modNames);
-                WritePart(package, iIndex, chunks.Count);
+                WritePart(package, i, chunks.Count);
                 package.Write(discovererCount);
                 foreach (string entry in chunk)
                 {
@@ -1236,9 +1236,9 @@ namespace DiscoverySync.Network
                     return;
                 }
 
-                ShareReplyTally roundTrip = _pendingShares.Dequeue();
+                ShareReplyTally tally = _pendingShares.Dequeue();
                 ShowShareResult(new ShareKnownItemsResult(
-                    (ServerRequestStatus)roundTrip.Status, roundTrip.Received, roundTrip.Added));
+                    (ServerRequestStatus)tally.Status, tally.Received, tally.Added));
             }
             catch (Exception exception)
             {
@@ -1758,17 +1758,17 @@ namespace DiscoverySync.Network
                     return false;
                 }
 
-                int read = package.ReadInt();
-                int total = package.ReadInt();
+                int partIndex = package.ReadInt();
+                int partCount = package.ReadInt();
                 // For example, index 2 with count 2, a count of 0 or a negative index is rejected
                 // and read as a single part.
-                if (total < 1 || read < 0 || read >= total)
+                if (partCount < 1 || partIndex < 0 || partIndex >= partCount)
                 {
                     return false;
                 }
 
-                index = read;
-                count = total;
+                index = partIndex;
+                count = partCount;
                 return true;
             }
             catch (Exception)
