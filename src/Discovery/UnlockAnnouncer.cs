@@ -187,23 +187,23 @@ internal static class UnlockAnnouncer
             return;
         }
 
-        int crafts = pending?.Recipes ?? 0;
-        int upgrades = 0;
+        int recipes = pending?.Recipes ?? 0;
+        int pieces = 0;
         foreach (QueuedMessage message in collected)
         {
             // Every held toast other than a new recipe, including dishes, is counted as a piece.
             if (message.Topic == "$msg_newrecipe")
             {
-                crafts++;
+                recipes++;
             }
             else
             {
-                upgrades++;
+                pieces++;
             }
         }
 
         StationRecipes.Remove(station.m_name);
-        Announce(station.m_icon, station.m_name, crafts, upgrades);
+        Announce(station.m_icon, station.m_name, recipes, pieces);
     }
 
     /// <summary>
