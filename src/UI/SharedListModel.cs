@@ -98,20 +98,18 @@ namespace DiscoverySync.UI
             // name; a mod name shows only if the data maps the id to one.
             foreach (var id in unresolved)
             {
-                var known = data.ModNames.TryGetValue(id, out var name);
+                var hasMod = data.ModNames.TryGetValue(id, out var name);
                 AddTo(groups, "category_not_installed",
-                    new SharedListEntry(ModLocalization.Get("missing_mod_item"), false, known ? name : string.Empty, id, CharacterNote(data, new[] { id })));
+                    new SharedListEntry(ModLocalization.Get("missing_mod_item"), false, hasMod ? name : string.Empty, id, CharacterNote(data, new[] { id })));
             }
             // Unresolved ids appear in Items but are left out of ItemCount.
             model.ItemCount = namedItems.Count;
             model.Items = Sorted(groups, ItemGroupOrder);
 
-            var recipeCount = 0;
-            model.Recipes = BuildRecipes(knownNames, player, out recipeCount);
+            model.Recipes = BuildRecipes(knownNames, player, out var recipeCount);
             model.RecipeCount = recipeCount;
 
-            var pieceCount = 0;
-            model.Pieces = BuildPieces(knownNames, player, out pieceCount);
+            model.Pieces = BuildPieces(knownNames, player, out var pieceCount);
             model.PieceCount = pieceCount;
             return model;
         }
@@ -132,10 +130,10 @@ namespace DiscoverySync.UI
             var anyCommand = false;
             foreach (var id in itemIds)
             {
-                var cmd = data.SharedByCommand.Contains(id);
+                var byCommand = data.SharedByCommand.Contains(id);
                 if (!data.Discoverers.TryGetValue(id, out var name) || name.Length == 0)
                 {
-                    anyCommand |= cmd;
+                    anyCommand |= byCommand;
                     continue;
                 }
                 // The case-insensitive check prints "Bo" and "bo" once, under the spelling seen
@@ -144,7 +142,7 @@ namespace DiscoverySync.UI
                 {
                     names.Add(name);
                 }
-                if (cmd)
+                if (byCommand)
                 {
                     marked.Add(name);
                 }
@@ -183,7 +181,7 @@ namespace DiscoverySync.UI
                 }
                 // The group title is the localized station name, or the crafted-by-hand text when
                 // the recipe needs no station.
-                var store = recipe.m_craftingStation != null
+                var station = recipe.m_craftingStation != null
                     ? Localize(recipe.m_craftingStation.m_name)
                     : ModLocalization.Get("crafted_by_hand");
                 // A yield above one is appended, so a result named "Name" with m_amount 20 shows
@@ -195,7 +193,7 @@ namespace DiscoverySync.UI
                 // Known-ness is checked against the produced item's name token, not the recipe's
                 // name.
                 var known = player == null || player.IsRecipeKnown(produced.m_name);
-                AddTo(groups, store, new SharedListEntry(name, known, ModName(recipe.m_item.gameObject.name), string.Empty, string.Empty, minLevel));
+                AddTo(groups, station, new SharedListEntry(name, known, ModName(recipe.m_item.gameObject.name), string.Empty, string.Empty, minLevel));
                 count++;
             }
             return Sorted(groups, null);
@@ -221,7 +219,7 @@ namespace DiscoverySync.UI
                     continue; // tools sharing one build menu
                 }
                 // The group title is the localized name of the item holding the table.
-                var station = Localize(drop.m_itemData.m_shared.m_name);
+                var tool = Localize(drop.m_itemData.m_shared.m_name);
                 // Pieces are deduplicated by name token only within one table, so a piece found in
                 // two tables is listed and counted twice.
                 var seenPieces = new HashSet<string>(StringComparer.Ordinal);
@@ -234,7 +232,7 @@ namespace DiscoverySync.UI
                     }
                     // Pieces use the recipe-known check with the piece's own name token.
                     var known = player == null || player.IsRecipeKnown(piece.m_name);
-                    AddTo(groups, station, new SharedListEntry(Localize(piece.m_name), known, ModName(prefab.name), string.Empty, string.Empty));
+                    AddTo(groups, tool, new SharedListEntry(Localize(piece.m_name), known, ModName(prefab.name), string.Empty, string.Empty));
                     count++;
                 }
             }
