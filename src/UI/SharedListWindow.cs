@@ -890,25 +890,25 @@ namespace DiscoverySync.UI
             // The side inset is half of what the first label leaves free in a default 100-wide
             // tab, and at least 5. Example: first label 60 wide and widest label 80 give an inset
             // of 20 and a tab width of ceil(80 + 40) = 120.
-            var widest = LabelWidth(gui, ModLocalization.Get(Tabs[0]));
-            var maxTextWidth = widest;
+            var firstLabelWidth = LabelWidth(gui, ModLocalization.Get(Tabs[0]));
+            var maxTextWidth = firstLabelWidth;
             for (var tab = 1; tab < Tabs.Length; tab++)
             {
                 maxTextWidth = Mathf.Max(maxTextWidth, LabelWidth(gui, ModLocalization.Get(Tabs[tab])));
             }
 
-            var labelInset = Mathf.Max(TabLabelInset, (TabWidth - widest) / 2f);
+            var labelInset = Mathf.Max(TabLabelInset, (TabWidth - firstLabelWidth) / 2f);
             _tabWidth = Mathf.Max(TabWidth, Mathf.Ceil(maxTextWidth + 2 * labelInset));
 
             var searchLeft = 22f + Tabs.Length * _tabWidth + (Tabs.Length - 1) * TabGap + 14f;
             const float controlsRight = 22f + 2 * (ControlButtonSize + ControlGap);
             // A window at its minimum width, within half a unit, tracks a new minimum in both
             // directions. A user-widened window keeps its width unless the new minimum is larger.
-            var widthChanged = _windowWidth <= _minWindowWidth + 0.5f;
+            var atMinimumWidth = _windowWidth <= _minWindowWidth + 0.5f;
             // The minimum fits the tabs, a 120-unit filter and the two square buttons. With
             // 160-wide tabs: 22 + 480 + 14 + 14 = 530, plus 120 and 96, gives 746.
             _minWindowWidth = Mathf.Max(WindowWidth, Mathf.Ceil(searchLeft + MinFilterWidth + controlsRight));
-            _windowWidth = widthChanged ? _minWindowWidth : Mathf.Max(_windowWidth, _minWindowWidth);
+            _windowWidth = atMinimumWidth ? _minWindowWidth : Mathf.Max(_windowWidth, _minWindowWidth);
         }
 
         private static float LabelWidth(GUIManager gui, string text)
@@ -1361,17 +1361,15 @@ namespace DiscoverySync.UI
                     foreach (var level in levels)
                     {
                         var levelEntries = entries.FindAll(entry => entry.Level == level);
-                        var indent = SubIndent;
-                        var rowX = indent;
                         // Each branch is drawn at the vertical middle of the level heading about
                         // to be made, and the trunk's end moves down to the last one.
                         trunkBottom = y + LevelHeaderHeight / 2f;
-                        CreateTreeLine(rowX, trunkBottom - 1f, HeaderInset + SubIndent - rowX, TreeLineWidth);
+                        CreateTreeLine(SubIndent, trunkBottom - 1f, HeaderInset, TreeLineWidth);
                         var levelKey = GetLevelKey(groupKey, level);
                         if (CreateHeading(manager, levelKey, GetLevelTitle(title, level), levelEntries.Count,
                             HeadingStyle.Level, ref y))
                         {
-                            CreateRows(manager, levelEntries, indent, unknownTooltip, ref y);
+                            CreateRows(manager, levelEntries, SubIndent, unknownTooltip, ref y);
                         }
                     }
 
@@ -1542,23 +1540,23 @@ namespace DiscoverySync.UI
             var codeWidth = showCharacters ? Mathf.Floor(contentWidth * CodeShare) : 0f;
             var characterWidth = showCharacters ? Mathf.Floor(contentWidth * CharacterShare) : 0f;
             var nameWidth = showCharacters ? contentWidth - codeWidth - characterWidth - 2 * ColumnGap : contentWidth;
-            var header = x + RowPadLeft + indent;
+            var nameX = x + RowPadLeft + indent;
             var texts = new List<Text>(3);
             var rowHeight = MinRowHeight;
             // Known entries are drawn with an outline and unknown ones without, in addition to the
             // grey colour.
-            AddRowText(gui, texts, NameWithMod(gui, entry), header, y, nameWidth, RowFontSize, textColor, entry.Known,
+            AddRowText(gui, texts, NameWithMod(gui, entry), nameX, y, nameWidth, RowFontSize, textColor, entry.Known,
                 ref rowHeight, FontStyle.Normal);
 
             if (showCharacters)
             {
-                var noteX = header + nameWidth + ColumnGap;
+                var noteX = nameX + nameWidth + ColumnGap;
                 AddRowText(gui, texts, PlainText(entry.Code), noteX, y, codeWidth, NoteFontSize, secondaryColor, entry.Known, ref rowHeight, FontStyle.Italic);
                 var charactersText = AddRowText(gui, texts, PlainText(entry.Characters), noteX + codeWidth + ColumnGap, y, characterWidth, NoteFontSize, secondaryColor,
                     entry.Known, ref rowHeight, FontStyle.Italic);
                 // A "‡" in the character text adds a second tooltip zone over that column, no
                 // wider than the text actually drawn.
-                if (charactersText != null && entry.Characters.Contains("‡"))
+                if (charactersText != null && entry.Characters.Contains(SharedListModel.SharedByCommandMark))
                 {
                     var tooltip = hover.GetComponent<SharedListRowTooltip>();
                     tooltip.Zone = charactersText.rectTransform;
