@@ -54,10 +54,9 @@ namespace DiscoverySync.Patches
         {
             foreach (KeyValuePair<string, Terminal.ConsoleCommand> registration in Registered)
             {
-                Terminal.ConsoleCommand existing;
                 // An entry is removed only if it is still the same object tracked here, so a
                 // command registered elsewhere under the same name is left in place.
-                if (Terminal.commands.TryGetValue(registration.Key, out existing) && object.ReferenceEquals(existing, registration.Value))
+                if (Terminal.commands.TryGetValue(registration.Key, out Terminal.ConsoleCommand existing) && object.ReferenceEquals(existing, registration.Value))
                 {
                     Terminal.commands.Remove(registration.Key);
                 }
@@ -144,10 +143,9 @@ namespace DiscoverySync.Patches
         {
             if (!CheckReady()) return;
 
-            string worldId;
             // Passing CheckReady does not guarantee a world id here, so a failed lookup gets the
             // same join-world message.
-            if (!WorldContext.TryGetCurrentWorldId(out worldId))
+            if (!WorldContext.TryGetCurrentWorldId(out string worldId))
             {
                 ShareKnownItemsFeedback.Show(ModLocalization.Get("join_world_first"));
                 return;

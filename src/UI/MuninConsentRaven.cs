@@ -759,14 +759,14 @@ namespace DiscoverySync.UI
         /// </summary>
         private void Say(Raven raven, string message)
         {
-            MethodInfo saySomething = AccessTools.Method(typeof(Raven), "Say");
-            if (saySomething == null)
+            MethodInfo say = AccessTools.Method(typeof(Raven), "Say");
+            if (say == null)
             {
                 Plugin.Log.LogWarning("Could not display Munin's greeting because Raven.Say was not found.");
                 return;
             }
 
-            saySomething.Invoke(raven, new object[] { string.Empty, message, false, true, true });
+            say.Invoke(raven, new object[] { string.Empty, message, false, true, true });
         }
 
         /// <summary>

@@ -77,10 +77,9 @@ namespace DiscoverySync.UI
 
         private bool IsInZone(Vector2 pointer)
         {
-            Vector2 local;
             // A null camera is passed for the conversion, and a failed conversion counts as
             // outside the zone.
-            if (Zone == null || !RectTransformUtility.ScreenPointToLocalPointInRectangle(Zone, pointer, null, out local)) return false;
+            if (Zone == null || !RectTransformUtility.ScreenPointToLocalPointInRectangle(Zone, pointer, null, out Vector2 local)) return false;
             Rect bounds = Zone.rect;
             return bounds.Contains(local) && local.x <= bounds.xMin + ZoneWidth;
         }
