@@ -53,9 +53,9 @@ internal readonly struct CharacterIdentity
         {
             return UserInfo.GetLocalUser().UserId.m_userID;
         }
-        catch (Exception err)
+        catch (Exception exception)
         {
-            Plugin.Log.LogWarning($"Could not read the host's platform account ID: {err.Message}");
+            Plugin.Log.LogWarning($"Could not read the host's platform account ID: {exception.Message}");
             return null;
         }
     }

@@ -322,10 +322,10 @@ namespace DiscoverySync.UI
             // With no matching sound found, buttons work but stay silent.
             if (_clickSound == null) return;
 
-            var bs = buttonObject.GetComponent<ButtonSfx>();
-            if (bs == null) bs = buttonObject.AddComponent<ButtonSfx>();
-            bs.m_sfxPrefab = _clickSound;
-            bs.m_sfxPrefabVibrationOnly = _clickVibration;
+            var buttonSound = buttonObject.GetComponent<ButtonSfx>();
+            if (buttonSound == null) buttonSound = buttonObject.AddComponent<ButtonSfx>();
+            buttonSound.m_sfxPrefab = _clickSound;
+            buttonSound.m_sfxPrefabVibrationOnly = _clickVibration;
         }
 
         private void SetPromptActive(bool active)

@@ -38,16 +38,16 @@ internal sealed class SharedListModel
         var knownItemNames = new HashSet<string>(StringComparer.Ordinal);
         var named = new Dictionary<string, NamedItem>(StringComparer.Ordinal);
         var missingIds = new List<string>();
-        foreach (var protoId in itemIds)
+        foreach (var id in itemIds)
         {
             // When ObjectDB is not ready, every id resolves to nothing and lands in the
             // not-installed group.
-            var prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(protoId) : null;
+            var prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(id) : null;
             var drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
             var shared = drop != null ? drop.m_itemData?.m_shared : null;
             if (shared == null)
             {
-                missingIds.Add(protoId);
+                missingIds.Add(id);
                 continue;
             }
 
@@ -59,7 +59,7 @@ internal sealed class SharedListModel
                 bucket = new NamedItem(shared);
                 named[shared.m_name] = bucket;
             }
-            bucket.Ids.Add(protoId);
+            bucket.Ids.Add(id);
         }
 
         var itemGroups = new Dictionary<string, List<SharedListEntry>>();
@@ -70,9 +70,9 @@ internal sealed class SharedListModel
             var discovered = string.Join(", ", bucket.Ids.Select(id => discoverers.TryGetValue(id, out var name) ? name : string.Empty)
                 .Where(name => name.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase));
             // With no local player every item counts as known.
-            var mine = player == null || player.IsMaterialKnown(bucket.Shared.m_name);
+            var known = player == null || player.IsMaterialKnown(bucket.Shared.m_name);
             AddTo(itemGroups, ItemGroup(bucket.Shared), new SharedListEntry(
-                Localize(bucket.Shared.m_name), string.Join(", ", bucket.Ids), mine, discovered));
+                Localize(bucket.Shared.m_name), string.Join(", ", bucket.Ids), known, discovered));
         }
         foreach (var id in missingIds)
         {
@@ -112,8 +112,8 @@ internal sealed class SharedListModel
             var product = Localize(recipe.m_item.m_itemData.m_shared.m_name)
                 + (recipe.m_amount > 1 ? $" x{recipe.m_amount}" : string.Empty);
             var level = recipe.m_minStationLevel > 1 ? ModLocalization.Format("station_level_required", station, recipe.m_minStationLevel) : string.Empty;
-            var mine = player == null || player.IsRecipeKnown(recipe.m_item.m_itemData.m_shared.m_name);
-            AddTo(groups, station, new SharedListEntry(product, level, mine, ""));
+            var known = player == null || player.IsRecipeKnown(recipe.m_item.m_itemData.m_shared.m_name);
+            AddTo(groups, station, new SharedListEntry(product, level, known, ""));
             count++;
         }
         return Sorted(groups, null);
@@ -136,13 +136,13 @@ internal sealed class SharedListModel
             // Duplicates are removed per table only, so a piece offered by two tables appears in
             // both groups.
             var seen = new HashSet<string>(StringComparer.Ordinal);
-            foreach (var p in table.m_pieces)
+            foreach (var piecePrefab in table.m_pieces)
             {
-                var piece = p != null ? p.GetComponent<Piece>() : null;
+                var piece = piecePrefab != null ? piecePrefab.GetComponent<Piece>() : null;
                 if (piece == null || !piece.m_enabled || !AllKnown(piece.m_resources, knownNames)) { continue; }
                 if (!seen.Add(piece.m_name)) { continue; }
-                var mine = player == null || player.IsRecipeKnown(piece.m_name);
-                AddTo(groups, category, new SharedListEntry(Localize(piece.m_name), string.Empty, mine, ""));
+                var known = player == null || player.IsRecipeKnown(piece.m_name);
+                AddTo(groups, category, new SharedListEntry(Localize(piece.m_name), string.Empty, known, ""));
                 count++;
             }
         }
@@ -152,16 +152,16 @@ internal sealed class SharedListModel
     // True only when there is at least one requirement and every requirement is a known item.
     private static bool AllKnown(Piece.Requirement[] requirements, HashSet<string> knownNames)
     {
-        var hasVanilla = false;
-        foreach (var r in requirements ?? Array.Empty<Piece.Requirement>())
+        var any = false;
+        foreach (var requirement in requirements ?? Array.Empty<Piece.Requirement>())
         {
             // Null entries and entries without an item do not count as requirements.
-            if (r?.m_resItem == null) { continue; }
-            hasVanilla = true;
-            if (!knownNames.Contains(r.m_resItem.m_itemData.m_shared.m_name)) { return false; }
+            if (requirement?.m_resItem == null) { continue; }
+            any = true;
+            if (!knownNames.Contains(requirement.m_resItem.m_itemData.m_shared.m_name)) { return false; }
         }
         // An empty or all-null requirement list gives false.
-        return hasVanilla;
+        return any;
     }
 
     private static string ItemGroup(ItemDrop.ItemData.SharedData shared) => shared.m_itemType switch
