@@ -525,8 +525,8 @@ namespace DiscoverySync.UI
             buttonRect.anchorMin = new Vector2(0f, 0f);
             buttonRect.anchorMax = new Vector2(1f, 0f);
             buttonRect.pivot = new Vector2(0.5f, 0f);
-            buttonRect.offsetMin = new Vector2(22f, 22f);
-            buttonRect.offsetMax = new Vector2(-22f, 68f);
+            buttonRect.offsetMin = new Vector2(22f, BottomMargin);
+            buttonRect.offsetMax = new Vector2(-22f, BottomMargin + ButtonHeight);
             button.GetComponent<Button>().onClick.AddListener(Close);
 
             CreateResizeGrip(panel.transform);
