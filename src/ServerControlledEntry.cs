@@ -63,7 +63,7 @@ namespace DiscoverySync
         {
             // Null for each attribute restores the entry's normal name, description and
             // editability. The display is switched before the value changes.
-            _attributes.ReadOnly = controlled ? (bool?)true : null;
+            _attributes.ReadOnly = controlled ? true : null;
             _attributes.DispName = controlled ? _controlledName : null;
             _attributes.Description = controlled ? _controlledDescription : null;
             _setting.Update(controlled, serverValue);

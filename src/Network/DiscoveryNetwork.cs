@@ -1704,7 +1704,7 @@ namespace DiscoverySync.Network
         /// </summary>
         private static CharacterIdentity? GetDiscoverer(long sender)
         {
-            return TryGetCharacter(sender, out CharacterIdentity character) ? character : (CharacterIdentity?)null;
+            return TryGetCharacter(sender, out CharacterIdentity character) ? character : null;
         }
 
         /// <summary>
