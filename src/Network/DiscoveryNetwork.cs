@@ -492,8 +492,7 @@ namespace DiscoverySync.Network
                 var packages = new List<ZPackage>();
                 // Batches of 512 with no part header. Each package is confirmed on its own on
                 // arrival, so the order in which they arrive does not matter.
-                foreach (IReadOnlyList<string> batch in DiscoveryBatch.Split(
-                             new List<string>(entry.Value), 512))
+                foreach (IReadOnlyList<string> batch in DiscoveryBatch.Split(new List<string>(entry.Value), 512))
                 {
                     packages.Add(WriteSnapshot(batch));
                 }
